@@ -1,0 +1,74 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+// The tests share one X clipboard, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Eleven_Labs.Tests
+{
+    /// <summary>
+    /// One user of the program: a fresh HOME, the config file where the program looks for it, and
+    /// runs of the built exe under Mono as a user starts it.
+    /// </summary>
+    public sealed class ProgramRun
+    {
+        public static readonly string ExeFolder = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Exe = Path.Combine(ExeFolder, "Eleven_Labs.exe");
+
+        public readonly string Home = Path.Combine(Path.GetTempPath(), "eleven-labs-" + Guid.NewGuid().ToString("N"));
+        public string ProgramFolder => Path.Combine(Home, "RalnoNix", "Eleven Labs");
+        public string ConfigFile => Path.Combine(Home, ".config", "RalnoNix", "ElevenLabs.config");
+        public string Log => ReadOrEmpty(Path.Combine(ProgramFolder, "log.txt"));
+
+        public ProgramRun()
+        {
+            Directory.CreateDirectory(Home);
+        }
+
+        /// <summary>The shipped config file, with the given settings replaced: name, value, name, value, ...</summary>
+        public void WriteConfig(params string[] nameValues)
+        {
+            XDocument config = XDocument.Load(Path.Combine(ExeFolder, "ElevenLabs.config"));
+            for (int i = 0; i < nameValues.Length; i += 2)
+                config.Descendants("setting").Single(s => (string)s.Attribute("name") == nameValues[i])
+                      .Element("value").Value = nameValues[i + 1];
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+            config.Save(ConfigFile);
+        }
+
+        public static void SetClipboard(string text)
+        {
+            using (Process xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard") { UseShellExecute = false, RedirectStandardInput = true }))
+            {
+                xclip.StandardInput.Write(text);
+                xclip.StandardInput.Close();
+                xclip.WaitForExit();
+            }
+        }
+
+        /// <summary>Runs the exe to its end and returns what it printed.</summary>
+        public string Start(params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] { Exe }.Concat(args).Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            using (Process run = Process.Start(start))
+            {
+                string output = run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(60000), "the program did not end");
+                return output;
+            }
+        }
+
+        public static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+    }
+}
