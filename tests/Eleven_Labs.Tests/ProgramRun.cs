@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -23,6 +27,8 @@ namespace Eleven_Labs.Tests
         public string ProgramFolder => Path.Combine(Home, "RalnoNix", "Eleven Labs");
         public string ConfigFile => Path.Combine(Home, ".config", "RalnoNix", "ElevenLabs.config");
         public string Log => ReadOrEmpty(Path.Combine(ProgramFolder, "log.txt"));
+        /// <summary>The audio stand-in's endpoint: "level mute", e.g. "0.42 True".</summary>
+        public string EndpointFile => Path.Combine(Home, "audio-endpoint.txt");
 
         public ProgramRun()
         {
@@ -60,6 +66,7 @@ namespace Eleven_Labs.Tests
             };
             start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["AUDIO_ENDPOINT"] = EndpointFile;
             start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             using (Process run = Process.Start(start))
             {
@@ -67,6 +74,35 @@ namespace Eleven_Labs.Tests
                 Assert.True(run.WaitForExit(60000), "the program did not end");
                 return output;
             }
+        }
+
+        /// <summary>
+        /// A clip spoken by espeak-ng and encoded by lame, stored in the voice folder under the MD5
+        /// of its text with an index line, as a download leaves it.
+        /// </summary>
+        public string CacheClip(string voice, string text)
+        {
+            string folder = Path.Combine(ProgramFolder, voice);
+            Directory.CreateDirectory(folder);
+            string clip = Path.Combine(folder, Md5Hex(text) + ".mp3");
+            using (Process make = Process.Start(new ProcessStartInfo("bash", $"-c 'espeak-ng --stdout \"$0\" | lame --quiet --resample 44.1 - \"$1\"' \"{text}\" \"{clip}\"") { UseShellExecute = false }))
+                make.WaitForExit();
+            File.AppendAllText(Path.Combine(folder, "index.txt"), $"\n1:{Md5Hex(text)}:{text}\n");
+            return clip;
+        }
+
+        /// <summary>What the audio stand-in printed of each clip: file, seconds played, seconds long.</summary>
+        public static (string File, double Played, double Length)[] Played(string output)
+        {
+            return Regex.Matches(output, @"wave out: played (.+) for ([\d.]+) s of ([\d.]+) s").Cast<Match>()
+                .Select(m => (Path.GetFullPath(m.Groups[1].Value.Replace('\\', '/')), double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)))
+                .ToArray();
+        }
+
+        public static string Md5Hex(string text)
+        {
+            using (MD5 md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("X2")));
         }
 
         public static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
