@@ -83,6 +83,7 @@ namespace Eleven_Labs
         private static string _expandAbbreviations = "false";
         private static string _indexFile = "";
         private static string _lastRequestBody = "";
+        private static string _apiUrl = Environment.GetEnvironmentVariable("API_URL") ?? @"https://api.elevenlabs.io";
 
         /// <summary>
         /// Clipboard.GetText needs an STA thread.
@@ -502,7 +503,7 @@ namespace Eleven_Labs
             {
                 using (client = new HttpClient())
                 {
-                    request = new HttpRequestMessage(new HttpMethod("GET"), @"https://api.elevenlabs.io/v1/user");
+                    request = new HttpRequestMessage(new HttpMethod("GET"), _apiUrl + @"/v1/user");
                     request.Headers.Add(@"xi-api-key", _apiKEY);
                     // Fetches the month's character usage for the count file. A failed status only
                     // skips that file.
@@ -519,7 +520,7 @@ namespace Eleven_Labs
                     // reads the script aloud instead of generating the effect.
                     if (_voiceID == "sound")
                     {
-                        request = new HttpRequestMessage(HttpMethod.Post, @"https://api.elevenlabs.io/v1/sound-generation");
+                        request = new HttpRequestMessage(HttpMethod.Post, _apiUrl + @"/v1/sound-generation");
                         request.Headers.Add(@"xi-api-key", _apiKEY);
                         _lastRequestBody = JsonConvert.SerializeObject(new
                         {
@@ -529,7 +530,7 @@ namespace Eleven_Labs
                     }
                     else
                     {
-                        request = new HttpRequestMessage(HttpMethod.Post, @"https://api.elevenlabs.io/v1/text-to-speech/" + _voiceID);
+                        request = new HttpRequestMessage(HttpMethod.Post, _apiUrl + @"/v1/text-to-speech/" + _voiceID);
                         request.Headers.Add(@"xi-api-key", _apiKEY);
                         double stability = ParseFraction(_stability, 0.5);
                         double similarity = ParseFraction(_similarity, 0.75);

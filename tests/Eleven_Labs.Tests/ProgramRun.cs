@@ -29,6 +29,8 @@ namespace Eleven_Labs.Tests
         public string Log => ReadOrEmpty(Path.Combine(ProgramFolder, "log.txt"));
         /// <summary>The audio stand-in's endpoint: "level mute", e.g. "0.42 True".</summary>
         public string EndpointFile => Path.Combine(Home, "audio-endpoint.txt");
+        /// <summary>Where the program sends its requests: by default a port of this machine where nothing listens.</summary>
+        public string ApiUrl = "http://127.0.0.1:1";
 
         public ProgramRun()
         {
@@ -67,6 +69,7 @@ namespace Eleven_Labs.Tests
             start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["AUDIO_ENDPOINT"] = EndpointFile;
+            start.EnvironmentVariables["API_URL"] = ApiUrl;
             start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             using (Process run = Process.Start(start))
             {
