@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -61,7 +62,49 @@ namespace Eleven_Labs.Tests
         /// <summary>Runs the exe to its end and returns what it printed.</summary>
         public string Start(params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] { Exe }.Concat(args).Select(a => "\"" + a + "\"")))
+            using (Process run = Process.Start(StartInfo(Exe, args)))
+            {
+                string output = run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(60000), "the program did not end");
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// Two instances of the exe in one process (see Instances): the second starts with its
+        /// arguments once the first plays and `between` has run. Returns what both printed.
+        /// </summary>
+        public string StartTwo(string[] first, Action between, string[] second)
+        {
+            ProcessStartInfo start = StartInfo(Path.Combine(ExeFolder, "Eleven_Labs.Tests.exe"));
+            start.RedirectStandardInput = true;
+            StringBuilder output = new StringBuilder();
+            using (Process host = Process.Start(start))
+            {
+                host.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+                host.BeginOutputReadLine();
+                host.StandardInput.WriteLine(string.Join(" ", first));
+                Stopwatch waited = Stopwatch.StartNew();
+                while (!Printed(output, "audio endpoint:") && waited.Elapsed.TotalSeconds < 30)
+                    Thread.Sleep(10);
+                between();
+                host.StandardInput.WriteLine(string.Join(" ", second));
+                host.StandardInput.Close();
+                Assert.True(host.WaitForExit(60000), "the program did not end");
+                host.WaitForExit();
+            }
+            return output.ToString();
+        }
+
+        private static bool Printed(StringBuilder output, string text)
+        {
+            lock (output)
+                return output.ToString().Contains(text);
+        }
+
+        private ProcessStartInfo StartInfo(string exe, params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -71,12 +114,7 @@ namespace Eleven_Labs.Tests
             start.EnvironmentVariables["AUDIO_ENDPOINT"] = EndpointFile;
             start.EnvironmentVariables["API_URL"] = ApiUrl;
             start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-            using (Process run = Process.Start(start))
-            {
-                string output = run.StandardOutput.ReadToEnd();
-                Assert.True(run.WaitForExit(60000), "the program did not end");
-                return output;
-            }
+            return start;
         }
 
         /// <summary>
