@@ -17,5 +17,18 @@ namespace Eleven_Labs.Tests
             Assert.Contains("Clipboard was empty", run.Log);
             Assert.Empty(Directory.GetFiles(run.ProgramFolder, "*.mp3", SearchOption.AllDirectories));
         }
+
+        [Fact]
+        public void AMissingConfigAndAFailedRequestAreLogged()
+        {
+            ProgramRun run = new ProgramRun();
+            ProgramRun.SetClipboard("Nobody listens");
+
+            run.Start();
+
+            // The request goes to ApiUrl's port, where nothing listens: its exception is logged.
+            Assert.Matches(@"Couldn't load config file\n.+:   .+", run.Log);
+            Assert.Empty(Directory.GetFiles(run.ProgramFolder, "*.mp3", SearchOption.AllDirectories));
+        }
     }
 }

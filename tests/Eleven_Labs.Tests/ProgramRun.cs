@@ -91,7 +91,7 @@ namespace Eleven_Labs.Tests
                 host.StandardInput.WriteLine(string.Join(" ", second));
                 host.StandardInput.Close();
                 Assert.True(host.WaitForExit(60000), "the program did not end");
-                host.WaitForExit();
+                host.WaitForExit(); // lets the last lines of output arrive
             }
             return output.ToString();
         }
@@ -146,6 +146,6 @@ namespace Eleven_Labs.Tests
                 return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("X2")));
         }
 
-        public static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+        private static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
     }
 }
