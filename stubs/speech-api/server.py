@@ -14,7 +14,7 @@ count_lock = threading.Lock()
 
 
 def to_mp3(wav):
-    """The WAV's MP3, at 44.1 kHz."""
+    """The WAV's MP3, at 44.1 kHz: NLayer, which the audio stand-in reads lengths with, misreads 22.05 kHz MP3."""
     return subprocess.run(["lame", "--quiet", "--resample", "44.1", "-", "-"], input=wav,
                           capture_output=True, check=True).stdout
 
