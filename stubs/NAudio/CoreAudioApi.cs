@@ -32,13 +32,13 @@ namespace NAudio.CoreAudioApi
         public float MasterVolumeLevelScalar
         {
             get { return Load().Level; }
-            set { Save(value, Mute); }
+            set { Save(value, null); }
         }
 
         public bool Mute
         {
             get { return Load().Mute; }
-            set { Save(MasterVolumeLevelScalar, value); }
+            set { Save(null, value); }
         }
 
         // The file holds "level mute", e.g. "0.42 True"; no file is 50%, not muted.
@@ -50,9 +50,12 @@ namespace NAudio.CoreAudioApi
             return (float.Parse(parts[0], CultureInfo.InvariantCulture), bool.Parse(parts[1]));
         }
 
-        private static void Save(float level, bool mute)
+        // Changes the level or the mute state; the other stays as it is.
+        private static void Save(float? newLevel, bool? newMute)
         {
             (float oldLevel, bool oldMute) = Load();
+            float level = newLevel ?? oldLevel;
+            bool mute = newMute ?? oldMute;
             File.WriteAllText(StateFile, level.ToString(CultureInfo.InvariantCulture) + " " + mute);
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "audio endpoint: level {0:0}% -> {1:0}%, mute {2} -> {3}", oldLevel * 100, level * 100, oldMute, mute));
         }

@@ -5,7 +5,7 @@ Only the three calls the program makes: GET /v1/user, POST /v1/text-to-speech/{v
 espeak-ng) and POST /v1/sound-generation (tones made from the text); lame encodes both as MP3.
 Start: python3 server.py --port PORT --key KEY (port 0 picks a free one; the address is printed first).
 """
-import argparse, io, json, math, struct, subprocess, sys, threading, wave
+import argparse, io, json, math, struct, subprocess, threading, wave
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 SAMPLE_RATE = 22050

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace Eleven_Labs.Tests
@@ -15,7 +14,7 @@ namespace Eleven_Labs.Tests
             run.Start();
 
             Assert.Contains("Clipboard was empty", run.Log);
-            Assert.Empty(Directory.GetFiles(run.ProgramFolder, "*.mp3", SearchOption.AllDirectories));
+            Assert.Empty(run.Clips);
         }
 
         [Fact]
@@ -28,7 +27,7 @@ namespace Eleven_Labs.Tests
 
             // The request goes to ApiUrl's port, where nothing listens: its exception is logged.
             Assert.Matches(@"Couldn't load config file\n.+:   .+", run.Log);
-            Assert.Empty(Directory.GetFiles(run.ProgramFolder, "*.mp3", SearchOption.AllDirectories));
+            Assert.Empty(run.Clips);
         }
     }
 }

@@ -28,6 +28,7 @@ namespace Eleven_Labs.Tests
         public string ProgramFolder => Path.Combine(Home, "RalnoNix", "Eleven Labs");
         public string ConfigFile => Path.Combine(Home, ".config", "RalnoNix", "ElevenLabs.config");
         public string Log => ReadOrEmpty(Path.Combine(ProgramFolder, "log.txt"));
+        public string[] Clips => Directory.GetFiles(ProgramFolder, "*.mp3", SearchOption.AllDirectories);
         /// <summary>The audio stand-in's endpoint: "level mute", e.g. "0.42 True".</summary>
         public string EndpointFile => Path.Combine(Home, "audio-endpoint.txt");
         /// <summary>Where the program sends its requests: by default a port of this machine where nothing listens.</summary>
@@ -125,12 +126,15 @@ namespace Eleven_Labs.Tests
         {
             string folder = Path.Combine(ProgramFolder, voice);
             Directory.CreateDirectory(folder);
-            string clip = Path.Combine(folder, Md5Hex(text) + ".mp3");
+            string clip = ClipFile(voice, text);
             using (Process make = Process.Start(new ProcessStartInfo("bash", $"-c 'espeak-ng --stdout \"$0\" | lame --quiet --resample 44.1 - \"$1\"' \"{text}\" \"{clip}\"") { UseShellExecute = false }))
                 make.WaitForExit();
             File.AppendAllText(Path.Combine(folder, "index.txt"), $"\n1:{Md5Hex(text)}:{text}\n");
             return clip;
         }
+
+        /// <summary>Where the clip of this text lands in the voice's folder: named by the MD5 of the text.</summary>
+        public string ClipFile(string voice, string text) => Path.Combine(ProgramFolder, voice, Md5Hex(text) + ".mp3");
 
         /// <summary>What the audio stand-in printed of each clip: file, seconds played, seconds long.</summary>
         public static (string File, double Played, double Length)[] Played(string output)

@@ -67,9 +67,8 @@ namespace Eleven_Labs.Tests
 
             var played = ProgramRun.Played(run.Start());
 
-            string hash = ProgramRun.Md5Hex("Good morning\nto you");
-            Assert.Equal(Path.Combine(run.ProgramFolder, "voice", hash + ".mp3"), Assert.Single(played).File);
-            Assert.Contains($"1:{hash}:Good morning to you", Index(run, "voice"));
+            Assert.Equal(run.ClipFile("voice", "Good morning\nto you"), Assert.Single(played).File);
+            Assert.Contains($"1:{ProgramRun.Md5Hex("Good morning\nto you")}:Good morning to you", Index(run, "voice"));
         }
 
         [Fact]
@@ -94,7 +93,7 @@ namespace Eleven_Labs.Tests
 
             var played = ProgramRun.Played(run.Start("voice2", SpeechApi.Key, "1.1", "60", "80", "true"));
 
-            Assert.Equal(Path.Combine(run.ProgramFolder, "voice2", ProgramRun.Md5Hex("Arguments only") + ".mp3"), Assert.Single(played).File);
+            Assert.Equal(run.ClipFile("voice2", "Arguments only"), Assert.Single(played).File);
         }
 
         [Fact]
@@ -118,7 +117,7 @@ namespace Eleven_Labs.Tests
 
             var played = ProgramRun.Played(run.Start("sound"));
 
-            Assert.Equal(Path.Combine(run.ProgramFolder, "sound", ProgramRun.Md5Hex("Thunder and rain") + ".mp3"), Assert.Single(played).File);
+            Assert.Equal(run.ClipFile("sound", "Thunder and rain"), Assert.Single(played).File);
         }
 
         [Fact]
@@ -132,9 +131,8 @@ namespace Eleven_Labs.Tests
 
             run.Start();
 
-            string hash = ProgramRun.Md5Hex("Come as soon as possible please");
-            Assert.Contains($"1:{hash}:Come as soon as possible please", Index(run, "voice"));
-            Assert.True(File.Exists(Path.Combine(run.ProgramFolder, "voice", hash + ".mp3")));
+            Assert.Contains($"1:{ProgramRun.Md5Hex("Come as soon as possible please")}:Come as soon as possible please", Index(run, "voice"));
+            Assert.True(File.Exists(run.ClipFile("voice", "Come as soon as possible please")));
         }
 
         [Fact]
@@ -147,7 +145,7 @@ namespace Eleven_Labs.Tests
 
             Assert.Contains("Invalid API key", run.Log);
             Assert.Contains("request body: {\"text\":\"Not for you\"", run.Log);
-            Assert.Empty(Directory.GetFiles(run.ProgramFolder, "*.mp3", SearchOption.AllDirectories));
+            Assert.Empty(run.Clips);
         }
 
         [Theory]
