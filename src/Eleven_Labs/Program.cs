@@ -405,15 +405,16 @@ namespace Eleven_Labs
 
         static void ExpandAbbreviations()
         {
-            string[] paths = Directory.GetDirectories(_pathToUser);
-            // Uses the first user folder in directory order.
+            string[] paths = Directory.Exists(_pathToUser) ? Directory.GetDirectories(_pathToUser) : new string[0];
+            // Uses the first user folder in directory order; without one there is nothing to expand.
+            if (paths.Length == 0) return;
             _pathToPronunciations = Path.Combine(_pathToUser, paths[0], @"Settings\Pronunciations.txt");
             if (File.Exists(_pathToPronunciations))
             {
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 // Each line is "key=value" with both sides trimmed, e.g. "asap = as soon as
-                // possible".
-                dict = File.ReadAllLines(_pathToPronunciations).ToDictionary(x => x.Split('=')[0].Trim(), x => x.Split('=')[1].Trim());
+                // possible". Lines without "=" are skipped, and the first of a repeated key wins.
+                dict = File.ReadAllLines(_pathToPronunciations).Where(x => x.Contains("=")).GroupBy(x => x.Split('=')[0].Trim()).ToDictionary(g => g.Key, g => g.First().Split('=')[1].Trim());
                 foreach (KeyValuePair<string, string> kp in dict)
                 {
                     // Whole-word, case-insensitive matching with the key escaped. Replacements run

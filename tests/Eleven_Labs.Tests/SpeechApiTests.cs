@@ -124,10 +124,12 @@ namespace Eleven_Labs.Tests
         public void AbbreviationsAreExpandedBeforeSpeaking()
         {
             ProgramRun run = NewRun("ExpandAbbreviations", "true");
+            ProgramRun.SetClipboard("Come ASAP please");
+            run.Start(); // no user folder yet: spoken as it is
+            Assert.Contains($"1:{ProgramRun.Md5Hex("Come ASAP please")}:Come ASAP please", Index(run, "voice"));
             string settings = Path.Combine(run.Home, ".config", "Tobii Dynavox", "Communicator", "5", "Users", "user", "Settings");
             Directory.CreateDirectory(settings);
-            File.WriteAllText(Path.Combine(settings, "Pronunciations.txt"), "asap=as soon as possible");
-            ProgramRun.SetClipboard("Come ASAP please");
+            File.WriteAllText(Path.Combine(settings, "Pronunciations.txt"), "asap=as soon as possible\n\nnote\nasap = right now\n");
 
             run.Start();
 
