@@ -61,9 +61,3 @@ namespace NAudio.CoreAudioApi
         }
     }
 }
-
-namespace NAudio.CoreAudioApi.Interfaces
-{
-    // Program.cs names this namespace; the stand-in needs nothing of it.
-    internal enum EndpointState { Active }
-}
