@@ -216,8 +216,7 @@ namespace Eleven_Labs
                 }
                 else
                 {
-                    Task t = MainAsync();
-                    t.Wait();
+                    MainAsync().Wait();
                 }
             }
             finally
@@ -373,7 +372,7 @@ namespace Eleven_Labs
                     string[] _tempSplit = s.Split(new[] { ':' }, 3);
                     if (_tempSplit.Length > 1)
                     {
-                        if (_tempSplit[1].ToString() == _hash)
+                        if (_tempSplit[1] == _hash)
                         {
                             _tempSplit[0] = (Convert.ToInt32(_tempSplit[0]) + 1).ToString();
                             _tempNew.Add($@"{_tempSplit[0]}:{_tempSplit[1]}:{_tempSplit[2]}");
@@ -405,10 +404,9 @@ namespace Eleven_Labs
             _pathToPronunciations = Path.Combine(_pathToUser, paths[0], @"Settings\Pronunciations.txt");
             if (File.Exists(_pathToPronunciations))
             {
-                Dictionary<string, string> dict = new Dictionary<string, string>();
                 // Each line is "key=value" with both sides trimmed, e.g. "asap = as soon as
                 // possible". Lines without "=" are skipped, and the first of a repeated key wins.
-                dict = File.ReadAllLines(_pathToPronunciations).Where(x => x.Contains("=")).GroupBy(x => x.Split('=')[0].Trim()).ToDictionary(g => g.Key, g => g.First().Split('=')[1].Trim());
+                Dictionary<string, string> dict = File.ReadAllLines(_pathToPronunciations).Where(x => x.Contains("=")).GroupBy(x => x.Split('=')[0].Trim()).ToDictionary(g => g.Key, g => g.First().Split('=')[1].Trim());
                 foreach (KeyValuePair<string, string> kp in dict)
                 {
                     // Whole-word, case-insensitive matching with the key escaped. Replacements run
@@ -505,8 +503,7 @@ namespace Eleven_Labs
                     var charResponse = await client.SendAsync(request);
                     if (charResponse.IsSuccessStatusCode)
                     {
-                        string _string = await charResponse.Content.ReadAsStringAsync();
-                        dynamic _data = JsonConvert.DeserializeObject(_string);
+                        dynamic _data = JsonConvert.DeserializeObject(await charResponse.Content.ReadAsStringAsync());
                         File.WriteAllText(_charCount, $"You have used: " + _data.subscription.character_count + @" characters this month");
                     }
 
@@ -609,8 +606,7 @@ namespace Eleven_Labs
                     _endVolume = Convert.ToInt32(audioEndpointVolume.MasterVolumeLevelScalar * 100);
                 }
                 // 75 becomes 0.75 on the endpoint scalar.
-                float vol = (float)(_startVolume / 100.0);
-                audioEndpointVolume.MasterVolumeLevelScalar = vol;
+                audioEndpointVolume.MasterVolumeLevelScalar = (float)(_startVolume / 100.0);
                 if (audioEndpointVolume.Mute)
                 {
                     audioEndpointVolume.Mute = false;
@@ -647,9 +643,7 @@ namespace Eleven_Labs
                 // Restores the volume even if the MP3 fails to open or play.
                 if (device != null && !_dontChangeVolume)
                 {
-                    AudioEndpointVolume audioEndpointVolume = device.AudioEndpointVolume;
-                    float vol = (float)(_endVolume / 100.0);
-                    audioEndpointVolume.MasterVolumeLevelScalar = vol;
+                    device.AudioEndpointVolume.MasterVolumeLevelScalar = (float)(_endVolume / 100.0);
                 }
             }
         }
