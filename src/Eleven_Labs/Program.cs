@@ -64,7 +64,7 @@ namespace Eleven_Labs
         // decide whether it would be speaking the same clip again.
         private static string _rawClipHash = "";
         private static readonly string NowPlayingMapName = "RalnoNixNowPlaying";
-        private static string _charCount = Path.Combine(_programFolder, "charCount.txt");
+        private static string _charCountFile = Path.Combine(_programFolder, "charCount.txt");
         private static string _pathToConfig = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"RalnoNix\ElevenLabs.config");
         private static string _pathToUser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Tobii Dynavox\Communicator\5\Users");
         private static string _pathToPronunciations = "";
@@ -363,34 +363,34 @@ namespace Eleven_Labs
         {
             try
             {
-                List<String> _temp = File.ReadAllLines(_indexFile).ToList();
-                List<String> _tempNew = new List<string>();
-                foreach (String s in _temp)
+                List<String> lines = File.ReadAllLines(_indexFile).ToList();
+                List<String> newLines = new List<string>();
+                foreach (String s in lines)
                 {
                     // Index lines are "count:hash:text". Splitting into at most 3 parts keeps
                     // colons inside the text, e.g. "3:AB12…:note: hi" becomes "4:AB12…:note: hi".
-                    string[] _tempSplit = s.Split(new[] { ':' }, 3);
-                    if (_tempSplit.Length > 1)
+                    string[] parts = s.Split(new[] { ':' }, 3);
+                    if (parts.Length > 1)
                     {
-                        if (_tempSplit[1] == _hash)
+                        if (parts[1] == _hash)
                         {
-                            _tempSplit[0] = (Convert.ToInt32(_tempSplit[0]) + 1).ToString();
-                            _tempNew.Add($@"{_tempSplit[0]}:{_tempSplit[1]}:{_tempSplit[2]}");
+                            parts[0] = (Convert.ToInt32(parts[0]) + 1).ToString();
+                            newLines.Add($@"{parts[0]}:{parts[1]}:{parts[2]}");
                         }
                         else
                         {
-                            _tempNew.Add(s);
+                            newLines.Add(s);
                         }
                     }
                     else
                     {
                         // Blank lines, including those left by the newline padding in MainAsync,
                         // are copied through unchanged.
-                        _tempNew.Add(s);
+                        newLines.Add(s);
                     }
                 }
                 // Rewrites the whole index. Any exception leaves the previous file untouched.
-                File.WriteAllLines(_indexFile, _tempNew); //save the new index
+                File.WriteAllLines(_indexFile, newLines); //save the new index
             }
             catch { }
 
@@ -503,8 +503,8 @@ namespace Eleven_Labs
                     var charResponse = await client.SendAsync(request);
                     if (charResponse.IsSuccessStatusCode)
                     {
-                        dynamic _data = JsonConvert.DeserializeObject(await charResponse.Content.ReadAsStringAsync());
-                        File.WriteAllText(_charCount, $"You have used: " + _data.subscription.character_count + @" characters this month");
+                        dynamic user = JsonConvert.DeserializeObject(await charResponse.Content.ReadAsStringAsync());
+                        File.WriteAllText(_charCountFile, $"You have used: " + user.subscription.character_count + @" characters this month");
                     }
 
                     // "sound" is a label, not a filename — it selects the sound-generation endpoint below.
