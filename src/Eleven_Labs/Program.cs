@@ -177,8 +177,6 @@ namespace Eleven_Labs
                 return;
             }
 
-            // Raw clipboard matched against the new clipboard under InterruptOnChange (before the
-            // abbreviation expansion and newline stripping below change it).
             // Publish the raw clipboard hash (what waiters compare against the clipboard) before the
             // abbreviation expansion and newline stripping change _text.
             _rawClipHash = Md5Hex(_text);
